@@ -1,0 +1,17 @@
+using Microsoft.Win32;
+using OfficeOpenXml;
+using Serilog;
+
+namespace InvoiceReconciliation
+{
+    public partial class App : System.Windows.Application
+    {
+        /// <summary>
+        /// The startup window comes from StartupUri in App.xaml, so nothing runs here.
+        /// </summary>
+        public App() : base()
+        {
+
+        }
+    }
+}
