@@ -556,8 +556,8 @@ namespace InvoiceReconciliation
                 Table.ShowRowStripes = true;
 
                 Worksheet.Row(1).Height = 45;
-                Worksheet.Rows[1].Style.HorizontalAlignment = OfficeOpenXml.Style.ExcelHorizontalAlignment.Center;
-                Worksheet.Rows[1].Style.VerticalAlignment = OfficeOpenXml.Style.ExcelVerticalAlignment.Center;
+                Worksheet.Row(1).Style.HorizontalAlignment = OfficeOpenXml.Style.ExcelHorizontalAlignment.Center;
+                Worksheet.Row(1).Style.VerticalAlignment = OfficeOpenXml.Style.ExcelVerticalAlignment.Center;
 
                 // Freezes only row 1, so the header stays visible while scrolling.
                 Worksheet.View.FreezePanes(2, 1);
