@@ -110,8 +110,8 @@ namespace InvoiceReconciliation
         {
             try
             {
-                // The Reconcile button state is not refreshed here.
                 this.InitialFiles = MainLogic.GetFileDialog("All Excel|*.xl*", GetGetExcels(), this, true, true, LstInitialFiles);
+                CheckItems();
             }
             catch (System.Exception ex)
             {
