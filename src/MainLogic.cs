@@ -126,7 +126,7 @@ namespace InvoiceReconciliation
                     }
 
                     // Only the first updated row with the same ServiceId is checked here.
-                    DataRow secondRow1 = mainWindow.LatestFile.Select(string.Format("ServiceId = '{0}'", row1["ServiceId"])).FirstOrDefault();
+                    DataRow secondRow1 = row1.IsNull("ServiceId") ? null : mainWindow.LatestFile.Select(string.Format("ServiceId = '{0}'", row1["ServiceId"])).FirstOrDefault();
                     // Check if the ServiceId does not exist in the latest file
 
                     if (secondRow1 == null && !String.IsNullOrWhiteSpace(strLineAmount))
@@ -151,7 +151,7 @@ namespace InvoiceReconciliation
                 foreach (DataRow row2 in mainWindow.LatestFile.Rows)
                 {
                     // Check if the ServiceId exists in both tables
-                    DataRow secondRow = mainWindow.InitialFiles.Select(string.Format("ServiceId = '{0}'", row2["ServiceId"])).FirstOrDefault();
+                    DataRow secondRow = row2.IsNull("ServiceId") ? null : mainWindow.InitialFiles.Select(string.Format("ServiceId = '{0}'", row2["ServiceId"])).FirstOrDefault();
                     // Each updated row matches the first initial row with its ServiceId, so
                     // several updated rows with one ServiceId all add into that same initial row.
                     if (secondRow != null)
