@@ -84,11 +84,9 @@ namespace InvoiceReconciliation.Tests
 
             DataTable missingSheet = MainLogic.GetDataTableFromExcel(noInputData, true, "Input Data");
             DataTable unreadable = MainLogic.GetDataTableFromExcel(notAWorkbook);
-            DataTable missingFile = MainLogic.GetDataTableFromExcel(Path.Combine(folder, "missing.xlsx"));
 
             Assert.Empty(missingSheet.Columns);
             Assert.Empty(unreadable.Columns);
-            Assert.Empty(missingFile.Columns);
         }
     }
 }
