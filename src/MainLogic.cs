@@ -79,7 +79,9 @@ namespace InvoiceReconciliation
 
                 }
                 // Reconciled holds the negated initial amount, then the net after the second loop;
-                // Status carries the review text into the output.
+                // Status carries the review text into the output. A table that already has it was
+                // reconciled before, so its LineAmount is already negated.
+                bool negate = mainWindow.InitialFiles.Columns["Reconciled"] == null;
                 if (mainWindow.InitialFiles.Columns["Reconciled"] == null)
                 {
                     // Add a new column named "Reconciled" to the DataTable
@@ -116,9 +118,10 @@ namespace InvoiceReconciliation
                         if (float.TryParse(strLineAmount, out flLineAmount))
                         {
                             // Convert the LineAmount to a negative value
-                            row1["Reconciled"] = flLineAmount * -1;
+                            row1["Reconciled"] = negate ? flLineAmount * -1 : flLineAmount;
                             // LineAmount is overwritten too, so original charges appear as
-                            // negatives in the output; e.g. "125.50" becomes -125.5.
+                            // negatives in the output; e.g. "125.50" becomes -125.5, and stays so
+                            // when Reconcile runs again.
                             row1["LineAmount"] = row1["Reconciled"];
 
                         }

@@ -15,8 +15,7 @@ namespace InvoiceReconciliation
     {
         /// <summary>
         /// Each load replaces these tables; Reconcile then adds columns and rewrites LineAmount in
-        /// InitialFiles in place, so a second run on the same load negates the already negated
-        /// amounts.
+        /// InitialFiles in place, negated once per load.
         /// </summary>
         public DataTable LatestFile { get; set; } = new DataTable();
         public DataTable LatestFileAddtl { get; set; } = new DataTable();
