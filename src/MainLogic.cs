@@ -142,6 +142,16 @@ namespace InvoiceReconciliation
                         mainWindow.ReconciledFiles.ImportRow(row1);
 
                     }
+                    else if (secondRow1 != null && row1["Reconciled"] is float reconciledAmount)
+                    {
+                        // Later initial rows with this ServiceId add their amount into the first
+                        // one, which the second loop nets against the updated rows.
+                        DataRow firstRow1 = mainWindow.InitialFiles.Select(string.Format("ServiceId = '{0}'", row1["ServiceId"])).First();
+                        if (firstRow1 != row1)
+                        {
+                            firstRow1["Reconciled"] = float.Parse(firstRow1["Reconciled"].ToString()) + reconciledAmount;
+                        }
+                    }
 
                     // Every initial row leaves this loop as Paid Invoice; the second loop changes
                     // it to Please Review when its net is non-zero.
@@ -156,7 +166,8 @@ namespace InvoiceReconciliation
                     // Check if the ServiceId exists in both tables
                     DataRow secondRow = row2.IsNull("ServiceId") ? null : mainWindow.InitialFiles.Select(string.Format("ServiceId = '{0}'", row2["ServiceId"])).FirstOrDefault();
                     // Each updated row matches the first initial row with its ServiceId, so
-                    // several updated rows with one ServiceId all add into that same initial row.
+                    // several updated rows with one ServiceId all add into that same initial row,
+                    // which already holds every initial row of that ServiceId.
                     if (secondRow != null)
                     {
 
@@ -168,18 +179,26 @@ namespace InvoiceReconciliation
                         secondRow["Reconciled"] = reconciledCharge + float.Parse(row2["LineAmount"].ToString());
                         secondRow["Status"] = "Paid Invoice";
 
-                        // The net is compared to zero exactly; a zero net lists neither row.
-                        if (float.Parse(secondRow["Reconciled"].ToString()) != 0)
+                        // The net is judged at the last updated row of the ServiceId, rounded to
+                        // cents; a zero net lists none of its rows.
+                        DataRow[] updatedRows = mainWindow.LatestFile.Select(string.Format("ServiceId = '{0}'", row2["ServiceId"]));
+                        if (row2 == updatedRows.Last() && Math.Round(float.Parse(secondRow["Reconciled"].ToString()), 2) != 0)
                         {
                             row2["Reconciled"] = secondRow["Reconciled"];
 
-                            // Add the row to the reconciled DataTable
-                            secondRow["Status"] = "Please Review".ToString();
-                            // The initial row is imported directly before its updated row, so each
-                            // pair sits together and their LineAmounts (-100 and 120) add up to
+                            // The initial rows are imported directly before their updated rows, so
+                            // they sit together and their LineAmounts (-100 and 120) add up to
                             // the net.
-                            mainWindow.ReconciledFiles.ImportRow(secondRow);
-                            mainWindow.ReconciledFiles.ImportRow(row2);
+                            foreach (DataRow initialRow in mainWindow.InitialFiles.Select(string.Format("ServiceId = '{0}'", row2["ServiceId"])))
+                            {
+                                // Add the row to the reconciled DataTable
+                                initialRow["Status"] = "Please Review".ToString();
+                                mainWindow.ReconciledFiles.ImportRow(initialRow);
+                            }
+                            foreach (DataRow updatedRow in updatedRows)
+                            {
+                                mainWindow.ReconciledFiles.ImportRow(updatedRow);
+                            }
                         }
                     }
                     else
