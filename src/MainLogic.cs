@@ -241,10 +241,10 @@ namespace InvoiceReconciliation
                     {
                         mainWindow.LblStatus.Content = "Loading Data.";
 
-                        using (ExcelPackage package = new ExcelPackage(new FileInfo(sfdReconciled.FileName)))
+                        using (ExcelPackage package = new ExcelPackage())
                         {
-                            // An existing file is opened; an existing sheet of this name is reused
-                            // and written over from A1.
+                            // The package starts empty and replaces any existing file on save, as
+                            // the dialog confirmed.
                             ExcelWorksheet worksheet = package.Workbook.Worksheets.Any(sheet => sheet.Name == "Reconciled Invoices")
                                 ? package.Workbook.Worksheets["Reconciled Invoices"]
                                 : package.Workbook.Worksheets.Add("Reconciled Invoices");
@@ -293,12 +293,11 @@ namespace InvoiceReconciliation
 
                             }
 
-                            // Formats every sheet in the package, including sheets already in an
-                            // existing file.
+                            // Formats every sheet in the package.
                             FormatWorksheets(package);
 
 
-                            package.Save();
+                            package.SaveAs(new FileInfo(sfdReconciled.FileName));
                         }
 
                         mainWindow.LblStatus.Content = "Done.";
