@@ -37,8 +37,8 @@ namespace InvoiceReconciliation
         /// <param name="mainWindow"></param>
         public static void Reconcile(MainWindow mainWindow)
         {
-            // Any exception below is logged to the console and the run ends without a message box,
-            // so the status label keeps whatever it last showed.
+            // Any exception below is logged, shown in a message box and on the status label, and
+            // ends the run.
             try
             {
 
@@ -312,6 +312,8 @@ namespace InvoiceReconciliation
             {
                 // Log the error
                 Log.Error(e, "An error occurred during reconciliation");
+                mainWindow.LblStatus.Content = "Error: " + e.Message;
+                System.Windows.MessageBox.Show(e.Message, caption: "Reconciliation Error", button: System.Windows.MessageBoxButton.OK, icon: System.Windows.MessageBoxImage.Error);
             }
 
 
