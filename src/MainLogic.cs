@@ -137,7 +137,7 @@ namespace InvoiceReconciliation
 
                         // Set before ImportRow so the imported copy carries this text; the next
                         // assignment only changes the row in InitialFiles.
-                        row1["Status"] = "Matching service not found on updated invoice".ToString();
+                        row1["Status"] = "Matching service not found on updated invoice";
                         // Add rows from file one to the reconciled DataTable
                         mainWindow.ReconciledFiles.ImportRow(row1);
 
@@ -192,7 +192,7 @@ namespace InvoiceReconciliation
                             foreach (DataRow initialRow in mainWindow.InitialFiles.Select(string.Format("ServiceId = '{0}'", row2["ServiceId"])))
                             {
                                 // Add the row to the reconciled DataTable
-                                initialRow["Status"] = "Please Review".ToString();
+                                initialRow["Status"] = "Please Review";
                                 mainWindow.ReconciledFiles.ImportRow(initialRow);
                             }
                             foreach (DataRow updatedRow in updatedRows)
@@ -204,7 +204,7 @@ namespace InvoiceReconciliation
                     else
                     {
                         // Add the row to the reconciled DataTable
-                        row2["Status"] = "Matching service not found on original invoice".ToString();
+                        row2["Status"] = "Matching service not found on original invoice";
                         // Updated rows without a ServiceId match are listed whatever their amount.
                         mainWindow.ReconciledFiles.ImportRow(row2);
                     }
@@ -395,13 +395,13 @@ namespace InvoiceReconciliation
 
                 // Paths are appended to the list, while the returned table holds only this
                 // selection's files.
-                foreach (var file in files.ToList())
+                foreach (var file in files)
                 {
-                    listFiles.Items.Add(file.ToString());
+                    listFiles.Items.Add(file);
                     // Each file adds its Invoice Detail and Input Data sheets; a missing sheet
                     // adds an empty table.
-                    ds.Tables.Add(GetDataTableFromExcel(file.ToString(), true, "Invoice Detail"));
-                    dsAddtl.Tables.Add(GetDataTableFromExcel(file.ToString(), true, "Input Data"));
+                    ds.Tables.Add(GetDataTableFromExcel(file, true, "Invoice Detail"));
+                    dsAddtl.Tables.Add(GetDataTableFromExcel(file, true, "Input Data"));
                 }
 
                 // Needs at least one file: with none selected (dialog cancelled) Tables[0] throws,
@@ -454,11 +454,11 @@ namespace InvoiceReconciliation
                 DataSet ds = new DataSet();
                 DataSet dsAddtl = new DataSet();
 
-                foreach (var file in files.ToList())
+                foreach (var file in files)
                 {
-                    listFiles.Items.Add(file.ToString());
-                    ds.Tables.Add(GetDataTableFromExcel(file.ToString(), true, "Invoice Detail"));
-                    dsAddtl.Tables.Add(GetDataTableFromExcel(file.ToString(), true, "Input Data"));
+                    listFiles.Items.Add(file);
+                    ds.Tables.Add(GetDataTableFromExcel(file, true, "Invoice Detail"));
+                    dsAddtl.Tables.Add(GetDataTableFromExcel(file, true, "Input Data"));
                 }
 
                 ds.Tables[0].NewRow();
