@@ -129,10 +129,10 @@ namespace InvoiceReconciliation
                     }
 
                     // Only the first updated row with the same ServiceId is checked here.
-                    DataRow secondRow1 = row1.IsNull("ServiceId") ? null : mainWindow.LatestFile.Select(string.Format("ServiceId = '{0}'", row1["ServiceId"])).FirstOrDefault();
+                    DataRow matchingLatestRow = row1.IsNull("ServiceId") ? null : mainWindow.LatestFile.Select(string.Format("ServiceId = '{0}'", row1["ServiceId"])).FirstOrDefault();
                     // Check if the ServiceId does not exist in the latest file
 
-                    if (secondRow1 == null && !String.IsNullOrWhiteSpace(strLineAmount))
+                    if (matchingLatestRow == null && !String.IsNullOrWhiteSpace(strLineAmount))
                     {
 
                         // Set before ImportRow so the imported copy carries this text; the next
@@ -142,14 +142,14 @@ namespace InvoiceReconciliation
                         mainWindow.ReconciledFiles.ImportRow(row1);
 
                     }
-                    else if (secondRow1 != null && row1["Reconciled"] is float reconciledAmount)
+                    else if (matchingLatestRow != null && row1["Reconciled"] is float reconciledAmount)
                     {
                         // Later initial rows with this ServiceId add their amount into the first
                         // one, which the second loop nets against the updated rows.
-                        DataRow firstRow1 = mainWindow.InitialFiles.Select(string.Format("ServiceId = '{0}'", row1["ServiceId"])).First();
-                        if (firstRow1 != row1)
+                        DataRow firstInitialRow = mainWindow.InitialFiles.Select(string.Format("ServiceId = '{0}'", row1["ServiceId"])).First();
+                        if (firstInitialRow != row1)
                         {
-                            firstRow1["Reconciled"] = float.Parse(firstRow1["Reconciled"].ToString()) + reconciledAmount;
+                            firstInitialRow["Reconciled"] = float.Parse(firstInitialRow["Reconciled"].ToString()) + reconciledAmount;
                         }
                     }
 
@@ -164,27 +164,27 @@ namespace InvoiceReconciliation
                 foreach (DataRow row2 in mainWindow.LatestFile.Rows)
                 {
                     // Check if the ServiceId exists in both tables
-                    DataRow secondRow = row2.IsNull("ServiceId") ? null : mainWindow.InitialFiles.Select(string.Format("ServiceId = '{0}'", row2["ServiceId"])).FirstOrDefault();
+                    DataRow matchingInitialRow = row2.IsNull("ServiceId") ? null : mainWindow.InitialFiles.Select(string.Format("ServiceId = '{0}'", row2["ServiceId"])).FirstOrDefault();
                     // Each updated row matches the first initial row with its ServiceId, so
                     // several updated rows with one ServiceId all add into that same initial row,
                     // which already holds every initial row of that ServiceId.
-                    if (secondRow != null)
+                    if (matchingInitialRow != null)
                     {
 
                         // Add the latest charge to the negated initial charge to reconcile.
-                        float reconciledCharge = float.Parse(secondRow["Reconciled"].ToString());
+                        float reconciledCharge = float.Parse(matchingInitialRow["Reconciled"].ToString());
                         // Net is updated minus original: 100 stored as -100 plus an updated 120
                         // gives 20. With updated rows of 60 and 40 against it, the net goes -40,
                         // then 0.
-                        secondRow["Reconciled"] = reconciledCharge + float.Parse(row2["LineAmount"].ToString());
-                        secondRow["Status"] = "Paid Invoice";
+                        matchingInitialRow["Reconciled"] = reconciledCharge + float.Parse(row2["LineAmount"].ToString());
+                        matchingInitialRow["Status"] = "Paid Invoice";
 
                         // The net is judged at the last updated row of the ServiceId, rounded to
                         // cents; a zero net lists none of its rows.
                         DataRow[] updatedRows = mainWindow.LatestFile.Select(string.Format("ServiceId = '{0}'", row2["ServiceId"]));
-                        if (row2 == updatedRows.Last() && Math.Round(float.Parse(secondRow["Reconciled"].ToString()), 2) != 0)
+                        if (row2 == updatedRows.Last() && Math.Round(float.Parse(matchingInitialRow["Reconciled"].ToString()), 2) != 0)
                         {
-                            row2["Reconciled"] = secondRow["Reconciled"];
+                            row2["Reconciled"] = matchingInitialRow["Reconciled"];
 
                             // The initial rows are imported directly before their updated rows, so
                             // they sit together and their LineAmounts (-100 and 120) add up to
