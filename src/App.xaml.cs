@@ -1,7 +1,3 @@
-using Microsoft.Win32;
-using OfficeOpenXml;
-using Serilog;
-
 namespace InvoiceReconciliation
 {
     public partial class App : System.Windows.Application
@@ -9,7 +5,7 @@ namespace InvoiceReconciliation
         /// <summary>
         /// The startup window comes from StartupUri in App.xaml, so nothing runs here.
         /// </summary>
-        public App() : base()
+        public App()
         {
 
         }

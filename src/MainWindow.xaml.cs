@@ -7,7 +7,6 @@ using System.Data;
 using System.Deployment.Application;
 using System.Reflection;
 using Serilog;
-using System.Windows.Media.Converters;
 
 namespace InvoiceReconciliation
 {
@@ -45,7 +44,7 @@ namespace InvoiceReconciliation
         /// Uses the ClickOnce deployment version when network deployed, otherwise the assembly
         /// version.
         /// </summary>
-        public MainWindow() : base()
+        public MainWindow()
         {
             String versionInfo = null;
             if (ApplicationDeployment.IsNetworkDeployed)
